@@ -1,0 +1,9 @@
+namespace ObnoTec.Communication
+{
+    /// <summary>
+    /// Describes a device.
+    /// </summary>
+    public interface IDevice
+    {
+    }
+}
