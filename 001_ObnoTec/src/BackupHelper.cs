@@ -140,7 +140,7 @@ namespace ObnoTec
                    !Path.IsPathRooted(fileName) &&
                    !fileName.StartsWith("/") && 
                    !fileName.StartsWith("\\") &&
-                   fileName.IndexOfAny(Path.GetInvalidFileNameChars()) == -1;
+                   fileName.IndexOfAny(Path.GetInvalidPathChars()) == -1;
         }
 
         private static bool IsWithinDirectory(string baseDirectory, string entryName)
