@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Builds everything and runs all tests.
+# Builds everything and runs all tests. The serial tests need the pty library of stubs/ preloaded.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet test ObnoTec.slnx
+gcc -shared -fPIC -o stubs/ptyfix.so stubs/ptyfix.c -ldl
+LD_PRELOAD="$PWD/stubs/ptyfix.so" dotnet test ObnoTec.slnx

@@ -1,0 +1,11 @@
+namespace ObnoTec.Communication
+{
+    /// <summary>
+    /// How a device is reached.
+    /// </summary>
+    public enum DeviceKind
+    {
+        Bluetooth,
+        SERIAL
+    }
+}
