@@ -1,9 +1,14 @@
 using DataAccessLayer;
+using InTheHand.Net.Bluetooth;
 using ObnoTec;
+using ObnoTec.Communication;
 using ObnoTec.Models;
+using Stubs;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
+using System.Threading.Tasks;
 
 namespace Example
 {
@@ -12,7 +17,7 @@ namespace Example
     /// </summary>
     internal static class Program
     {
-        private static void Main()
+        private static async Task Main()
         {
             var root = Path.Combine(Path.GetTempPath(), "ObnoTecExample");
             if (Directory.Exists(root)) Directory.Delete(root, true);
@@ -38,6 +43,24 @@ namespace Example
             Console.WriteLine($"Average threshold over 4 s: {samples.GetAverageThreshold(4)}");
             Console.WriteLine($"Threshold at 2 s: {samples.GetThresholdAt(2)}");
             Console.WriteLine($"Largest value: {samples.GetMaxValue()}");
+
+            // Bluetooth Classic: a simulated peripheral (stubs/) stands in for the device.
+            SimulatedRadio.AddClassic(0x001122334455, "Myo2Pro_v1.3-ab12", DeviceClass.Medical, "1234");
+            var classic = new BluetoothClassicDevice("Myo2Pro_v1.3-ab12", 0x001122334455) { Pin = "1234" };
+            using (var connection = await classic.ConnectAsync())
+                Console.WriteLine($"{classic.DisplayName} answered: {await SendAsync(connection, "hello classic")}");
+        }
+
+        /// <summary>
+        /// Sends the text and reads as many bytes back.
+        /// </summary>
+        private static async Task<string> SendAsync(IConnection connection, string text)
+        {
+            var buffer = Encoding.ASCII.GetBytes(text);
+            await connection.WriteBytesAsync(buffer, 0, buffer.Length);
+            for (int read = 0; read < buffer.Length;)
+                read += await connection.ReadBytesAsync(buffer, read, buffer.Length - read);
+            return Encoding.ASCII.GetString(buffer);
         }
     }
 }

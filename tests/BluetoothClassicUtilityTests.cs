@@ -1,0 +1,96 @@
+using InTheHand.Net.Bluetooth;
+using ObnoTec.Communication;
+using Stubs;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace ObnoTec.Tests
+{
+    public class BluetoothClassicUtilityTests : IDisposable
+    {
+        private const string Ours = @"USB\VID_0A12&PID_0001\1";
+        private const string Other = @"USB\VID_8087&PID_0029\1";
+        private const string Another = @"USB\VID_0BDA&PID_B00A\1";
+
+        public BluetoothClassicUtilityTests() => BluetoothHelperService.Start();
+
+        public void Dispose()
+        {
+            BluetoothClassicUtility.StopDeviceMonitoring();
+            BluetoothHelperService.Stop();
+            PnPEntities.Clear();
+            SimulatedRadio.TearDown();
+        }
+
+        private static void Plug(string deviceId, uint code) => PnPEntities.Plug(deviceId, UsbBluetoothDevice.BluetoothClassGuid, code);
+
+        [Fact]
+        public async Task DiscoversMedicalPeripheralsOnly()
+        {
+            Assert.False(BluetoothClassicUtility.IsBluetoothAvailable());
+            Assert.Empty(await BluetoothClassicUtility.GetDevicesAsync(5000));
+
+            SimulatedRadio.AddClassic(0x0A, "Myo2Pro-AB12", DeviceClass.Medical, "1");
+            SimulatedRadio.AddClassic(0x0B, "Headset", (DeviceClass)0x0400, "1");
+
+            Assert.True(BluetoothClassicUtility.IsBluetoothAvailable());
+            Assert.Equal(new[] { ("Myo2Pro-AB12", 0x0AUL) }, await BluetoothClassicUtility.GetDevicesAsync(5000));
+            Assert.Equal(new[] { ("Myo2Pro-AB12", 0x0AUL) }, BluetoothClassicUtility.GetDevices(5000));
+            Assert.Empty(await BluetoothClassicUtility.GetDevicesAsync(100));
+        }
+
+        [Fact]
+        public void MonitoringPrefersOurDongleAndReportsChanges()
+        {
+            Plug(Ours, 22);
+            Plug(Other, 0);
+            var reports = new List<string[]>();
+            var reported = new AutoResetEvent(false);
+
+            BluetoothClassicUtility.StartDeviceMonitoring();
+            BluetoothClassicUtility.StartDeviceMonitoring(devices =>
+            {
+                lock (reports) reports.Add(devices.Select(d => d.DeviceID).ToArray());
+                reported.Set();
+            });
+            Assert.Equal((0u, 22u), (PnPEntities.GetErrorCode(Ours), PnPEntities.GetErrorCode(Other)));
+
+            Plug(Another, 0);
+            while (reported.WaitOne(3000))
+                lock (reports)
+                    if (reports.Last().Contains(Another)) break;
+            lock (reports) Assert.Contains(Another, reports.Last());
+            Assert.Equal(22u, PnPEntities.GetErrorCode(Another));
+
+            BluetoothClassicUtility.StopDeviceMonitoring();
+            reported.Reset();
+            PnPEntities.Unplug(Another);
+            Assert.False(reported.WaitOne(1500));
+        }
+
+        [Fact]
+        public void DongleThatCannotStartIsDisabled()
+        {
+            Plug(Ours, 10);
+
+            BluetoothClassicUtility.StartDeviceMonitoring();
+
+            Assert.Equal(22u, PnPEntities.GetErrorCode(Ours));
+        }
+
+        [Fact]
+        public void WithoutOurDongleAndNoneWorkingTheFirstOtherIsEnabled()
+        {
+            Plug(Other, 22);
+            Plug(Another, 22);
+
+            BluetoothClassicUtility.StartDeviceMonitoring();
+
+            Assert.Equal((0u, 22u), (PnPEntities.GetErrorCode(Other), PnPEntities.GetErrorCode(Another)));
+        }
+    }
+}
