@@ -1,4 +1,5 @@
 using DataAccessLayer;
+using InTheHand.Bluetooth;
 using InTheHand.Net.Bluetooth;
 using ObnoTec;
 using ObnoTec.Communication;
@@ -8,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Example
@@ -49,6 +51,23 @@ namespace Example
             var classic = new BluetoothClassicDevice("Myo2Pro_v1.3-ab12", 0x001122334455) { Pin = "1234" };
             using (var connection = await classic.ConnectAsync())
                 Console.WriteLine($"{classic.DisplayName} answered: {await SendAsync(connection, "hello classic")}");
+
+            // Bluetooth LE: a simulated peripheral with the device's service; scan, then connect.
+            var service = new GattService(BluetoothLEConstants.ObnotecService,
+                new GattCharacteristic(BluetoothLEConstants.ObnotecCharacteristicSendToCentralUuid, GattCharacteristicProperties.Notify),
+                new GattCharacteristic(BluetoothLEConstants.ObnotecCharacteristicReceiveFromCentralUuid, GattCharacteristicProperties.Write),
+                new GattCharacteristic(BluetoothLEConstants.ObnotecCharacteristicNameUuid, GattCharacteristicProperties.Read));
+            SimulatedRadio.AddLE(0xC0FFEE000001, "Myo4Pro_v2.0-c0ffee", new[] { BluetoothLEConstants.ObnotecService }, service);
+            BluetoothLEScan.Initialize();
+            BluetoothLEScan.StartScan();
+            await Task.Delay(1000);
+            BluetoothLEScan.StopScan();
+            foreach (var (address, name) in BluetoothLEScan.Devices)
+            {
+                var le = new BluetoothLEDevice(name, address, CancellationToken.None);
+                using (var connection = await le.ConnectAsync())
+                    Console.WriteLine($"{le.DisplayName} ({address:X12}) answered: {await SendAsync(connection, "hello LE")}");
+            }
         }
 
         /// <summary>

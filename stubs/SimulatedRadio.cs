@@ -1,5 +1,6 @@
 // Stand-in for the machine's Bluetooth radio and the peripherals in its range: a test or the
 // example sets them up; the Bluetooth stand-ins of InTheHand and Windows answer from them.
+using InTheHand.Bluetooth;
 using InTheHand.Net.Bluetooth;
 using System;
 using System.Collections.Generic;
@@ -18,6 +19,9 @@ namespace Stubs
 
         private static readonly List<ClassicPeripheral> classicPeripherals = new List<ClassicPeripheral>();
 
+        private static readonly List<(ulong Address, string Name, Guid[] AdvertisedServices, BluetoothDevice Device)> lePeripherals =
+            new List<(ulong, string, Guid[], BluetoothDevice)>();
+
         public static readonly TimeSpan InquiryLength = TimeSpan.FromSeconds(1);
 
         public static bool IsUp => Environment.GetEnvironmentVariable(Variable) != null;
@@ -34,6 +38,7 @@ namespace Stubs
         {
             classicPeripherals.ForEach(p => p.Dispose());
             classicPeripherals.Clear();
+            lock (lePeripherals) lePeripherals.Clear();
             Environment.SetEnvironmentVariable(Variable, null);
         }
 
@@ -49,6 +54,25 @@ namespace Stubs
                 + $"\n{address}\t{(int)deviceClass}\t{peripheral.Port}\t{name}");
             return peripheral;
         }
+
+        /// <summary>
+        /// Sets the radio up, with an LE peripheral in range that advertises those services and
+        /// has that GATT service (or none). Its device shows whether a central is connected.
+        /// </summary>
+        public static BluetoothDevice AddLE(ulong address, string name, Guid[] advertisedServices, GattService service)
+        {
+            SetUp();
+            var device = new BluetoothDevice(service);
+            lock (lePeripherals) lePeripherals.Add((address, name, advertisedServices, device));
+            return device;
+        }
+
+        internal static (ulong Address, string Name, Guid[] AdvertisedServices, BluetoothDevice Device)[] LEPeripherals
+        {
+            get { lock (lePeripherals) return lePeripherals.ToArray(); }
+        }
+
+        internal static string LEDeviceId(ulong address) => $"BluetoothLE#{address:x12}";
 
         /// <summary>
         /// The classic peripherals in range, readable from every AppDomain of the process.

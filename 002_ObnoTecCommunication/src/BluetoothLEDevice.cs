@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using ObnoTec.Common.Helpers;
-using Windows.Foundation.Collections;
 
 namespace ObnoTec.Communication;
 
@@ -246,8 +245,8 @@ public class BluetoothLEDevice : BaseBluetoothDevice
         }
         else
         {
-            // Names that match no DeviceType value give DeviceType.None instead of failing.
-            bluetoothLEIdName.DeviceType = DeviceType.None;
+            // Names that match no DeviceType value give DeviceType.Unknown instead of failing.
+            bluetoothLEIdName.DeviceType = DeviceType.Unknown;
         }
 
         return bluetoothLEIdName;

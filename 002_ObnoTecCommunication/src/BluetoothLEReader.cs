@@ -136,15 +136,12 @@ namespace ObnoTec.Communication
             }
         }
 
-        /// <summary>
-        /// Always sends the whole buffer; offset and count are not applied.
-        /// </summary>
         public override async Task WriteBytesAsync(byte[] buffer, int offset, int count)
         {
             await _writeSemaphoreLv1.WaitAsync(_cancellationToken).ConfigureAwait(false);
             try
             {
-                await WriteValueToChaAsync(buffer).ConfigureAwait(false);
+                await WriteValueToChaAsync(buffer.Skip(offset).Take(count).ToArray()).ConfigureAwait(false);
             }
             finally
             {
