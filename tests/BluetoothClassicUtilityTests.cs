@@ -2,7 +2,7 @@ using InTheHand.Net.Bluetooth;
 using ObnoTec.Communication;
 using Stubs;
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -48,38 +48,39 @@ namespace ObnoTec.Tests
         {
             Plug(Ours, 22);
             Plug(Other, 0);
-            var reports = new List<string[]>();
-            var reported = new AutoResetEvent(false);
+            var reports = new BlockingCollection<(string, uint)[]>();
+            bool Reported((string, uint) device)
+            {
+                while (reports.TryTake(out var report, 3000))
+                    if (report.Contains(device)) return true;
+                return false;
+            }
 
             BluetoothClassicUtility.StartDeviceMonitoring();
-            BluetoothClassicUtility.StartDeviceMonitoring(devices =>
-            {
-                lock (reports) reports.Add(devices.Select(d => d.DeviceID).ToArray());
-                reported.Set();
-            });
+            BluetoothClassicUtility.StartDeviceMonitoring(devices => reports.Add(devices.Select(d => (d.DeviceID, d.ConfigManagerErrorCode)).ToArray()));
             Assert.Equal((0u, 22u), (PnPEntities.GetErrorCode(Ours), PnPEntities.GetErrorCode(Other)));
 
+            // Reported a second after the plug-in, and again once the rules have disabled it.
             Plug(Another, 0);
-            while (reported.WaitOne(3000))
-                lock (reports)
-                    if (reports.Last().Contains(Another)) break;
-            lock (reports) Assert.Contains(Another, reports.Last());
-            Assert.Equal(22u, PnPEntities.GetErrorCode(Another));
+            Assert.True(Reported((Another, 0u)));
+            Assert.True(Reported((Another, 22u)));
 
             BluetoothClassicUtility.StopDeviceMonitoring();
-            reported.Reset();
             PnPEntities.Unplug(Another);
-            Assert.False(reported.WaitOne(1500));
+            Assert.False(reports.TryTake(out _, 1500));
         }
 
         [Fact]
-        public void DongleThatCannotStartIsDisabled()
+        public void DongleThatCannotStartIsDisabledThenEnabled()
         {
             Plug(Ours, 10);
 
             BluetoothClassicUtility.StartDeviceMonitoring();
 
             Assert.Equal(22u, PnPEntities.GetErrorCode(Ours));
+            for (int i = 0; i < 100 && PnPEntities.GetErrorCode(Ours) != 0; i++)
+                Thread.Sleep(50);
+            Assert.Equal(0u, PnPEntities.GetErrorCode(Ours));
         }
 
         [Fact]
