@@ -12,11 +12,6 @@ namespace DataAccessLayer
     {
         private readonly SqliteConnection connection;
 
-        static Database()
-        {
-            SQLitePCL.Batteries_V2.Init();
-        }
-
         public Database(string path, string password)
         {
             var builder = new SqliteConnectionStringBuilder { DataSource = path, Pooling = false };
