@@ -5,7 +5,6 @@ using Stubs;
 using System;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -16,13 +15,6 @@ namespace ObnoTec.Tests
         private const ulong Address = 0x001122334455;
 
         public void Dispose() => SimulatedRadio.TearDown();
-
-        private static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 200 && !condition(); i++)
-                Thread.Sleep(50);
-            Assert.True(condition());
-        }
 
         [Fact]
         public void ParsesAdvertisedNames()
@@ -49,10 +41,7 @@ namespace ObnoTec.Tests
             using (var connection = await device.ConnectAsync())
             {
                 await connection.WriteBytesAsync(Encoding.ASCII.GetBytes("hello"), 0, 5);
-                var buffer = new byte[5];
-                for (int read = 0; read < 5;)
-                    read += await connection.ReadBytesAsync(buffer, read, 5 - read);
-                Assert.Equal("hello", Encoding.ASCII.GetString(buffer));
+                Assert.Equal("hello", Encoding.ASCII.GetString(await TestHelpers.ReadAsync(connection, 5)));
             }
             Assert.Equal((0, null, ""), (device.Retries, device.Reason, device.ConnectionStatus));
         }
@@ -64,14 +53,14 @@ namespace ObnoTec.Tests
             var device = new BluetoothClassicDevice("Myo2Pro-AB12", Address) { Pin = "0000" };
 
             var connecting = device.ConnectAsync();
-            WaitFor(() => device.IsPinRequired);
+            Assert.True(TestHelpers.WaitFor(() => device.IsPinRequired));
             Assert.False(connecting.IsCompleted);
             device.Pin = "4711";
             (await connecting).Dispose();
 
             device.Pin = "0000";
             connecting = device.ConnectAsync();
-            WaitFor(() => device.ConnectionStatus == "SendingPinCode");
+            Assert.True(TestHelpers.WaitFor(() => device.ConnectionStatus == "SendingPinCode"));
             device.Aborted = true;
             await Assert.ThrowsAsync<BluetoothAbortedException>(() => connecting);
         }

@@ -4,7 +4,6 @@ using Stubs;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -78,8 +77,7 @@ namespace ObnoTec.Tests
             BluetoothClassicUtility.StartDeviceMonitoring();
 
             Assert.Equal(22u, PnPEntities.GetErrorCode(Ours));
-            for (int i = 0; i < 100 && PnPEntities.GetErrorCode(Ours) != 0; i++)
-                Thread.Sleep(50);
+            TestHelpers.WaitFor(() => PnPEntities.GetErrorCode(Ours) == 0, 5000);
             Assert.Equal(0u, PnPEntities.GetErrorCode(Ours));
         }
 

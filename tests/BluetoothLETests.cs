@@ -64,8 +64,7 @@ namespace ObnoTec.Tests
             Assert.Equal("textSYNC", await reader.ReadStringAsync(8));
 
             reader.Dispose();
-            for (int i = 0; i < 100 && peripheral.Gatt.IsConnected; i++)
-                Thread.Sleep(20);
+            TestHelpers.WaitFor(() => !peripheral.Gatt.IsConnected, 2000);
             Assert.False(peripheral.Gatt.IsConnected);
         }
 
@@ -116,8 +115,7 @@ namespace ObnoTec.Tests
             SimulatedRadio.AddLE(1, "Speaker", new[] { Guid.NewGuid() }, null);
             BluetoothLEScan.Initialize();
             BluetoothLEScan.StartScan();
-            for (int i = 0; i < 100 && !BluetoothLEScan.Devices.Any(); i++)
-                Thread.Sleep(50);
+            TestHelpers.WaitFor(() => BluetoothLEScan.Devices.Any(), 5000);
             BluetoothLEScan.StopScan();
 
             Assert.Equal(new[] { (Address, "Myo4Pro_v2.0-c0ffee") }, BluetoothLEScan.Devices);

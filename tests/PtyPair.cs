@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
-using System.Threading;
 
 namespace ObnoTec.Tests
 {
@@ -23,8 +22,7 @@ namespace ObnoTec.Tests
             Directory.CreateDirectory(folder);
             var otherPath = System.IO.Path.Combine(folder, "other");
             socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={Path} pty,raw,echo=0,link={otherPath}") { UseShellExecute = false });
-            for (int i = 0; i < 100 && !(File.Exists(Path) && File.Exists(otherPath)); i++)
-                Thread.Sleep(50);
+            TestHelpers.WaitFor(() => File.Exists(Path) && File.Exists(otherPath), 5000);
             Other = new SerialPort(otherPath) { ReadTimeout = 2000 };
             Other.Open();
         }

@@ -14,10 +14,7 @@ namespace ObnoTec.Tests
             Assert.Equal("hello", Encoding.ASCII.GetString(pair.ReadOther(5)));
 
             pair.Other.Write("world");
-            var buffer = new byte[5];
-            for (int read = 0; read < 5;)
-                read += await connection.ReadBytesAsync(buffer, read, 5 - read);
-            Assert.Equal("world", Encoding.ASCII.GetString(buffer));
+            Assert.Equal("world", Encoding.ASCII.GetString(await TestHelpers.ReadAsync(connection, 5)));
         }
 
         [Fact]
