@@ -59,7 +59,7 @@ namespace ObnoTec.Tests
         }
 
         [Fact]
-        public void RestoreRefusesForeignFilesAndMissingDatabase()
+        public void RestoreRefusesForeignFilesAndBadDatabaseAndKeepsTheData()
         {
             var data = MakeDataFolder("data");
             var foreign = Path.Combine(root, "foreign.zip");
@@ -75,9 +75,18 @@ namespace ObnoTec.Tests
                 zip.AddEntry("Export/a.csv", "x");
                 zip.Save(noDatabase);
             }
+            var badDatabase = Path.Combine(root, "baddb.zip");
+            using (var zip = new ZipFile())
+            {
+                zip.AddEntry(DatabaseHelper.DatabaseFileName, "not a database");
+                zip.Save(badDatabase);
+            }
 
             Assert.Throws<InvalidOperationException>(() => BackupHelper.Restore(foreign, data));
             Assert.Throws<InvalidOperationException>(() => BackupHelper.Restore(noDatabase, data));
+            Assert.Throws<InvalidOperationException>(() => BackupHelper.Restore(badDatabase, data));
+            using (var database = new Database(Path.Combine(data, DatabaseHelper.DatabaseFileName), DatabaseHelper.DatabasePassword))
+                Assert.Contains("Users", database.QueryColumn<string>("SELECT name FROM sqlite_master WHERE type='table'"));
         }
 
         [Fact]

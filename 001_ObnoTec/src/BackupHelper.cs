@@ -39,6 +39,7 @@ namespace ObnoTec
             // Create temporary extraction directory
             string tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(tempPath);
+            bool validated = false;
 
             try 
             {
@@ -61,11 +62,13 @@ namespace ObnoTec
                     throw new InvalidOperationException("Invalid database file. The backup contains a corrupted or incompatible database.");
 
                 // If all validations pass, copy files to destination
+                validated = true;
                 CopyValidatedFiles(tempPath, dataPath);
             }
-            catch 
+            catch when (validated)
             {
-                // On any error, attempt to restore original backup functionality
+                // If copying the validated backup fails, attempt to restore original backup functionality;
+                // any error before that leaves the data folder as it was
                 RemoveTempFiles(dataPath); // Clean up any partially extracted files
                 using (ZipFile backup = ZipFile.Read(fileName))
                 {

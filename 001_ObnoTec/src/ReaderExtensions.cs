@@ -102,6 +102,7 @@ namespace ObnoTec
                 int hour = int.Parse(time.Groups[1].Value);
                 int minute = int.Parse(time.Groups[2].Value);
                 if (isPM && hour != 12) hour += 12;
+                if (time.Groups[6].Success && !isPM && hour == 12) hour = 0;
                 return new DateTime(resultDate.Year, resultDate.Month, resultDate.Day, hour, minute, 0);
             }
             catch (Exception ex)
