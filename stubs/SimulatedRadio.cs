@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 
 namespace Stubs
 {
@@ -21,6 +22,8 @@ namespace Stubs
 
         private static readonly List<(ulong Address, string Name, Guid[] AdvertisedServices, BluetoothDevice Device)> lePeripherals =
             new List<(ulong, string, Guid[], BluetoothDevice)>();
+
+        private static int failingLookups;
 
         public static readonly TimeSpan InquiryLength = TimeSpan.FromSeconds(1);
 
@@ -39,6 +42,7 @@ namespace Stubs
             classicPeripherals.ForEach(p => p.Dispose());
             classicPeripherals.Clear();
             lock (lePeripherals) lePeripherals.Clear();
+            failingLookups = 0;
             Environment.SetEnvironmentVariable(Variable, null);
         }
 
@@ -71,6 +75,13 @@ namespace Stubs
         {
             get { lock (lePeripherals) return lePeripherals.ToArray(); }
         }
+
+        /// <summary>
+        /// The next LE device lookup fails, as when the adapter is briefly unavailable.
+        /// </summary>
+        public static void FailNextLookup() => Interlocked.Increment(ref failingLookups);
+
+        internal static bool LookupFails() => Interlocked.Exchange(ref failingLookups, 0) > 0;
 
         internal static string LEDeviceId(ulong address) => $"BluetoothLE#{address:x12}";
 

@@ -40,6 +40,7 @@ namespace Windows.Devices.Bluetooth
         /// </summary>
         public static IAsyncOperation<BluetoothLEDevice> FromBluetoothAddressAsync(ulong bluetoothAddress)
         {
+            if (SimulatedRadio.LookupFails()) throw new InvalidOperationException("The Bluetooth adapter is not available.");
             var device = SimulatedRadio.LEPeripherals.Where(p => p.Address == bluetoothAddress)
                 .Select(p => new BluetoothLEDevice(p.Address, p.Name)).FirstOrDefault();
             return new AsyncOperation<BluetoothLEDevice>(device);

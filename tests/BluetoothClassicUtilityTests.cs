@@ -4,6 +4,7 @@ using Stubs;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -90,6 +91,20 @@ namespace ObnoTec.Tests
             BluetoothClassicUtility.StartDeviceMonitoring();
 
             Assert.Equal((0u, 22u), (PnPEntities.GetErrorCode(Other), PnPEntities.GetErrorCode(Another)));
+        }
+
+        [Fact]
+        public void FailedUpdateAfterAnEventEndsTheDebounce()
+        {
+            int reports = 0;
+            BluetoothHelperService.Stop();
+            BluetoothClassicUtility.StartDeviceMonitoring(devices => Interlocked.Increment(ref reports));
+
+            // The helper service is unreachable, so enabling the plugged dongle fails once.
+            Plug(Ours, 22);
+            Thread.Sleep(3500);
+
+            Assert.Equal(1, reports);
         }
     }
 }

@@ -3,6 +3,7 @@ using ObnoTec.Communication;
 using ObnoTec.Communication.BluetoothLEExceptions;
 using Stubs;
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -113,12 +114,24 @@ namespace ObnoTec.Tests
 
             AddPeripheral(Address);
             SimulatedRadio.AddLE(1, "Speaker", new[] { Guid.NewGuid() }, null);
+            // The first lookup fails; the scan goes on with the next advertisement.
+            SimulatedRadio.FailNextLookup();
             BluetoothLEScan.Initialize();
             BluetoothLEScan.StartScan();
             TestHelpers.WaitFor(() => BluetoothLEScan.Devices.Any(), 5000);
             BluetoothLEScan.StopScan();
 
             Assert.Equal(new[] { (Address, "Myo4Pro_v2.0-c0ffee") }, BluetoothLEScan.Devices);
+
+            // The list is read while the scan adds and updates entries.
+            for (ulong address = 2; address <= 9; address++)
+                AddPeripheral(address);
+            BluetoothLEScan.StartScan();
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 2000)
+                BluetoothLEScan.Devices.Count();
+            BluetoothLEScan.StopScan();
+            Assert.Equal(9, BluetoothLEScan.Devices.Count());
         }
     }
 }

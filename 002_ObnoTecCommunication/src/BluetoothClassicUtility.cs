@@ -185,9 +185,10 @@ namespace ObnoTec.Communication
         {
             lock (deviceLocker)
             {
+                // Stopped first, so a failing callback or update does not leave the timer firing.
+                timer.Stop();
                 devicesChange?.Invoke(devices.Values);
                 UpdateDevices();
-                timer.Stop();
             }
         }
 

@@ -43,15 +43,26 @@ namespace ObnoTec.Communication
             {
                 if (reader.TryRead(out var bluetoothAddress))
                 {
-                    // this can be NULL
-                    var device = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromBluetoothAddressAsync(bluetoothAddress);
-                    // Devices without a name are not cached, so they never appear in Devices.
-                    if (device != null && !string.IsNullOrEmpty(device.Name))
+                    try
                     {
-                        _deviceCache[device.BluetoothAddress] = device.Name;
-                        // Both dictionaries are written only together, so every cache key has a
-                        // last-seen entry for the lookup in GetAvailableCachedDevices.
-                        _lastSeen[device.BluetoothAddress] = DateTime.Now;
+                        // this can be NULL; the device holds a native handle until disposed
+                        using var device = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromBluetoothAddressAsync(bluetoothAddress);
+                        // Devices without a name are not cached, so they never appear in Devices.
+                        if (device != null && !string.IsNullOrEmpty(device.Name))
+                        {
+                            // Both dictionaries are written only together, under the lock that
+                            // GetAvailableCachedDevices reads them with, so every cache key has a
+                            // last-seen entry for its lookup.
+                            lock (_deviceCache)
+                            {
+                                _deviceCache[device.BluetoothAddress] = device.Name;
+                                _lastSeen[device.BluetoothAddress] = DateTime.Now;
+                            }
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // A failed lookup, e.g. while the adapter is unavailable, skips this address only.
                     }
                 }
             }
@@ -60,10 +71,13 @@ namespace ObnoTec.Communication
         private static IEnumerable<(ulong address, string name)> GetAvailableCachedDevices(DateTime now)
         {
             // A device counts as available for 20 seconds after its last advertisement; ToList
-            // snapshots the result so callers do not enumerate live dictionaries.
-            return _deviceCache.Where(x => (now - _lastSeen[x.Key]).TotalSeconds < AvailableTimeout)
-                              .Select(x => (x.Key, x.Value))
-                              .ToList();
+            // snapshots the result under the lock, so callers do not enumerate live dictionaries.
+            lock (_deviceCache)
+            {
+                return _deviceCache.Where(x => (now - _lastSeen[x.Key]).TotalSeconds < AvailableTimeout)
+                                  .Select(x => (x.Key, x.Value))
+                                  .ToList();
+            }
         }
 
         public static void StartScan()
