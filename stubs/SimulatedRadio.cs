@@ -23,7 +23,7 @@ namespace Stubs
         private static readonly List<(ulong Address, string Name, Guid[] AdvertisedServices, BluetoothDevice Device)> lePeripherals =
             new List<(ulong, string, Guid[], BluetoothDevice)>();
 
-        private static int failingLookups;
+        private static int failNextLookup;
 
         public static readonly TimeSpan InquiryLength = TimeSpan.FromSeconds(1);
 
@@ -42,7 +42,7 @@ namespace Stubs
             classicPeripherals.ForEach(p => p.Dispose());
             classicPeripherals.Clear();
             lock (lePeripherals) lePeripherals.Clear();
-            failingLookups = 0;
+            failNextLookup = 0;
             Environment.SetEnvironmentVariable(Variable, null);
         }
 
@@ -79,9 +79,9 @@ namespace Stubs
         /// <summary>
         /// The next LE device lookup fails, as when the adapter is briefly unavailable.
         /// </summary>
-        public static void FailNextLookup() => Interlocked.Increment(ref failingLookups);
+        public static void FailNextLookup() => Interlocked.Exchange(ref failNextLookup, 1);
 
-        internal static bool LookupFails() => Interlocked.Exchange(ref failingLookups, 0) > 0;
+        internal static bool LookupFails() => Interlocked.Exchange(ref failNextLookup, 0) == 1;
 
         internal static string LEDeviceId(ulong address) => $"BluetoothLE#{address:x12}";
 

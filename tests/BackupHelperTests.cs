@@ -30,6 +30,12 @@ namespace ObnoTec.Tests
         private static string[] ExportFiles(string folder) =>
             Directory.GetFiles(Path.Combine(folder, "Export")).Select(Path.GetFileName).OrderBy(f => f).ToArray();
 
+        private static string[] DatabaseTables(string folder)
+        {
+            using (var database = new Database(Path.Combine(folder, DatabaseHelper.DatabaseFileName), DatabaseHelper.DatabasePassword))
+                return database.QueryColumn<string>("SELECT name FROM sqlite_master WHERE type='table'").ToArray();
+        }
+
         [Fact]
         public void BackupThenRestoreGivesBackDatabaseAndExport()
         {
@@ -42,8 +48,7 @@ namespace ObnoTec.Tests
             BackupHelper.Restore(zip, target);
 
             Assert.Equal(new[] { "a.csv", "b.csv" }, ExportFiles(target));
-            using (var database = new Database(Path.Combine(target, DatabaseHelper.DatabaseFileName), DatabaseHelper.DatabasePassword))
-                Assert.Contains("Users", database.QueryColumn<string>("SELECT name FROM sqlite_master WHERE type='table'"));
+            Assert.Contains("Users", DatabaseTables(target));
         }
 
         [Fact]
@@ -85,8 +90,7 @@ namespace ObnoTec.Tests
             Assert.Throws<InvalidOperationException>(() => BackupHelper.Restore(foreign, data));
             Assert.Throws<InvalidOperationException>(() => BackupHelper.Restore(noDatabase, data));
             Assert.Throws<InvalidOperationException>(() => BackupHelper.Restore(badDatabase, data));
-            using (var database = new Database(Path.Combine(data, DatabaseHelper.DatabaseFileName), DatabaseHelper.DatabasePassword))
-                Assert.Contains("Users", database.QueryColumn<string>("SELECT name FROM sqlite_master WHERE type='table'"));
+            Assert.Contains("Users", DatabaseTables(data));
         }
 
         [Fact]
