@@ -11,8 +11,8 @@ namespace ObnoTec
     {
         public static string CreateFileName()
         {
-            var appName = Assembly.GetEntryAssembly().GetCustomAttributes(typeof(System.Reflection.AssemblyProductAttribute), false).FirstOrDefault() as System.Reflection.AssemblyProductAttribute;
-            string product = appName == null ? "" : appName.Product;
+            var productAttribute = Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false).FirstOrDefault() as AssemblyProductAttribute;
+            string product = productAttribute == null ? "" : productAttribute.Product;
             return string.Format("{0}_Database_{1:dd}-{1:MM}-{1:yyyy}.zip", product.Replace(" ", "_"), DateTime.Now);
         }
 
@@ -91,7 +91,6 @@ namespace ObnoTec
             }
         }
 
-        // Additional security methods
         private static bool ValidateFileSize(string fileName)
         {
             try
@@ -163,7 +162,7 @@ namespace ObnoTec
         {
             try
             {
-                using (var database = new DataAccessLayer.Database(dbPath, DatabaseHelper.DatabasePassword))
+                using (var database = new Database(dbPath, DatabaseHelper.DatabasePassword))
                 {
                     // Verify required tables exist
                     var tables = database.QueryColumn<string>("SELECT name FROM sqlite_master WHERE type='table'");

@@ -34,7 +34,7 @@ namespace ObnoTec
         {
             try
             {
-                var value = (reader.GetValue(name));
+                var value = reader.GetValue(name);
                 var str = value.ToString();
                 if (value == null || string.IsNullOrWhiteSpace(str)) return 0;
                 str = str.Replace(',', '.');
@@ -53,7 +53,7 @@ namespace ObnoTec
         {
             try
             {
-                var value = (reader.GetValue(name));
+                var value = reader.GetValue(name);
                 if (value == null || string.IsNullOrWhiteSpace(value.ToString())) return 0;
                 return Convert.ToInt32(intFilter.Replace(value.ToString(), ""));
             }
