@@ -63,11 +63,11 @@ public class BluetoothLEDevice : BaseBluetoothDevice
             // the same BluetoothLEDeviceCreationException.
             if (_windowsBluetoothDevice == null) throw new Exception();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             throw new BluetoothLEDeviceCreationException(
                 $"Failed to create BluetoothLEDevice from address {_address}. This may be due to " +
-                $"the device being out of range, turned off, or not supporting Bluetooth LE.");
+                "the device being out of range, turned off, or not supporting Bluetooth LE.");
         }
 
         // A local copy is kept so the finally block disposes this exact instance even if the field
@@ -76,16 +76,16 @@ public class BluetoothLEDevice : BaseBluetoothDevice
 
         try
         {
-            BluetoothDevice device2 = await BluetoothDevice.FromIdAsync(_windowsBluetoothDevice.DeviceId);
+            BluetoothDevice bluetoothDevice = await BluetoothDevice.FromIdAsync(_windowsBluetoothDevice.DeviceId);
 
-            if (device2 != null)
+            if (bluetoothDevice != null)
             {
                 // Automatic reconnection is turned off so a lost link is left to the caller
                 // instead of being silently restored.
-                device2.Gatt.AutoConnect = false;
+                bluetoothDevice.Gatt.AutoConnect = false;
             }
 
-            if (device2 == null)
+            if (bluetoothDevice == null)
             {
                 throw new BluetoothLEDeviceCreationException("Failed to create BluetoothDevice from BluetoothLEDevice.");
             }
@@ -96,13 +96,13 @@ public class BluetoothLEDevice : BaseBluetoothDevice
                 // and each characteristic, so the worst case is about 25 seconds.
                 TimeSpan connectionTimeout = TimeSpan.FromSeconds(5);
 
-                if (!device2.Gatt.IsConnected)
+                if (!bluetoothDevice.Gatt.IsConnected)
                 {
-                    await ConnectWithTimeoutAsync(device2.Gatt, connectionTimeout);
+                    await ConnectWithTimeoutAsync(bluetoothDevice.Gatt, connectionTimeout);
                 }
 
                 GattService service = await TaskHelper.ExecuteWithTimeoutAsync<GattService>(
-                    async ct => await device2.Gatt.GetPrimaryServiceAsync(BluetoothLEConstants.ObnotecService), connectionTimeout, true);
+                    async ct => await bluetoothDevice.Gatt.GetPrimaryServiceAsync(BluetoothLEConstants.ObnotecService), connectionTimeout, true);
 
                 if (service == null)
                 {
@@ -140,18 +140,18 @@ public class BluetoothLEDevice : BaseBluetoothDevice
                     throw new BluetoothLENoCharacteristic("Characteristic does not support reading.");
                 }
 
-                IConnection device3 = new BluetoothLEReader(device2, toCentral, fromCentral, name, _cancellationToken);
+                BluetoothLEReader reader = new BluetoothLEReader(bluetoothDevice, toCentral, fromCentral, name, _cancellationToken);
                 // Notifications are started before the connection is returned, so the caller never
                 // gets a reader that is not yet receiving data.
-                await (device3 as BluetoothLEReader).InitializeBLENotificationsAsync();
+                await reader.InitializeBLENotificationsAsync();
 
-                return device3;
+                return reader;
             }
             catch (Exception)
             {
                 // Any failure after the GATT connection disconnects it, so a rejected device is
                 // not left connected.
-                device2.Gatt.Disconnect();
+                bluetoothDevice.Gatt.Disconnect();
                 throw;
             }
         }
@@ -182,7 +182,7 @@ public class BluetoothLEDevice : BaseBluetoothDevice
     {
         // With a name set, the result is Name, then "_v" and the version if present, then "-" and
         // the VML ID, e.g. "ABC_v2-1F3".
-        return HasName ? $"{Name}{$"{(string.IsNullOrEmpty(Version) ? "" : $"_v{Version}")}"}{$"-{VmlId}"}" : Name;
+        return HasName ? $"{Name}{(string.IsNullOrEmpty(Version) ? "" : $"_v{Version}")}-{VmlId}" : Name;
     }
 
     /// <inheritdoc />
@@ -210,8 +210,7 @@ public class BluetoothLEDevice : BaseBluetoothDevice
             throw new ArgumentNullException(nameof(name), "Name parameter cannot be null or empty.");
         }
 
-        BluetoothDeviceIdNameType bluetoothLEIdName;
-        bluetoothLEIdName = new BluetoothDeviceIdNameType();
+        BluetoothDeviceIdNameType bluetoothLEIdName = new BluetoothDeviceIdNameType();
 
         // Splits the name of the device into its components.
 
@@ -239,7 +238,7 @@ public class BluetoothLEDevice : BaseBluetoothDevice
         }
 
         // Attempts to parse the device name as a DeviceType enumeration.
-        if (Enum.TryParse<DeviceType>(bluetoothLEIdName.Name, out DeviceType deviceType))
+        if (Enum.TryParse(bluetoothLEIdName.Name, out DeviceType deviceType))
         {
             bluetoothLEIdName.DeviceType = deviceType;
         }

@@ -53,7 +53,7 @@ namespace ObnoTec.Communication
             _packetQueue = new PacketQueue(PacketQueueSize, cancellationToken);
             _bluetoothDevice = device;
             // Kept in a field so Dispose can unsubscribe the very same delegate instance.
-            _chaRcv_OnCharacteristicValueChanged = (s, a) => HandleRecieveFromDevice(s, a);
+            _chaRcv_OnCharacteristicValueChanged = (s, a) => _ = HandleReceiveFromDevice(s, a);
             _chaRcv.CharacteristicValueChanged += _chaRcv_OnCharacteristicValueChanged;
         }
 
@@ -213,7 +213,7 @@ namespace ObnoTec.Communication
         /// Runs as a discarded task from the event handler, so exceptions here are not seen by the
         /// caller.
         /// </summary>
-        private async Task HandleRecieveFromDevice(object sender, GattCharacteristicValueChangedEventArgs args)
+        private async Task HandleReceiveFromDevice(object sender, GattCharacteristicValueChangedEventArgs args)
         {
             await _gattRcvSemaphore.WaitAsync(_cancellationToken).ConfigureAwait(false);
             try
@@ -230,12 +230,10 @@ namespace ObnoTec.Communication
         {
             // Unsubscribes first so no packets are enqueued while notifications are being stopped.
             _chaRcv.CharacteristicValueChanged -= _chaRcv_OnCharacteristicValueChanged;
-            var dev = _bluetoothDevice;
-            // Disconnect runs after StopNotificationsAsync finishes whether or not it succeeded;
-            // the device is captured in a local variable for the continuation.
+            // Disconnect runs after StopNotificationsAsync finishes whether or not it succeeded.
             _chaRcv.StopNotificationsAsync().ContinueWith(x => 
             {
-                dev.Gatt.Disconnect();
+                _bluetoothDevice.Gatt.Disconnect();
             });
         }
 

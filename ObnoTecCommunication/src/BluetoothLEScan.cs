@@ -90,7 +90,7 @@ namespace ObnoTec.Communication
 
             // Start is only valid from Created or Stopped; failures on start are ignored, so the
             // scan stays idle.
-            if ((_watcher.Status == BluetoothLEAdvertisementWatcherStatus.Created || _watcher.Status == BluetoothLEAdvertisementWatcherStatus.Stopped))
+            if (_watcher.Status == BluetoothLEAdvertisementWatcherStatus.Created || _watcher.Status == BluetoothLEAdvertisementWatcherStatus.Stopped)
             {
                 try
                 {
@@ -107,7 +107,7 @@ namespace ObnoTec.Communication
             if (!_isInitialized)
                 throw new InvalidOperationException("BluetoothLEScan is not initialized");
 
-            if ((_watcher.Status == BluetoothLEAdvertisementWatcherStatus.Started))
+            if (_watcher.Status == BluetoothLEAdvertisementWatcherStatus.Started)
             {
                 _watcher.Stop();
             }
@@ -124,18 +124,15 @@ namespace ObnoTec.Communication
             {
                 try
                 {
-                    bool isNotSupportedOs = false;
                     // Versions below 6.2 are treated as having no usable BLE support.
-                    if ((Environment.OSVersion.Version.Major < 6) || ((Environment.OSVersion.Version.Major == 6) && (Environment.OSVersion.Version.Minor < 2)))
+                    if (Environment.OSVersion.Version.Major < 6 || (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor < 2))
                     {
-                        isNotSupportedOs = true;
                         if (!_isBluetoothAvailable.HasValue)
                         {
                             _isBluetoothAvailable = false;
                         }
-                    }
-                    if (isNotSupportedOs)
                         return false;
+                    }
 
                     return IsBluetoothAvailableWinrtCheck;
                 }
