@@ -170,7 +170,7 @@ namespace ObnoTec.Communication
 
                     // Linear backoff of 500 ms per retry, capped at 5 s. The third retry waits 1.5
                     // s and the tenth or later waits 5 s. The exception is rethrown afterwards.
-                    await Task.Delay(Math.Min((device.Retries * 500), 5000), token).ConfigureAwait(false);
+                    await Task.Delay(Math.Min(device.Retries * 500, 5000), token).ConfigureAwait(false);
                 }
                 else if (e.SocketErrorCode == SocketError.TimedOut)
                 {

@@ -198,26 +198,26 @@ namespace ObnoTec.Communication
             var values = devices.Values;
             // Adapters are split into our own sticks and other adapters, and each group is then
             // filtered to those reporting error code 0.
-            var scc = values.Where(x => x.IsOurStick).ToList();
+            var ours = values.Where(x => x.IsOurStick).ToList();
             var others = values.Where(x => !x.IsOurStick).ToList();
-            var ourFirst = (from x in scc where x.ConfigManagerErrorCode == 0 select x).ToList();
-            var othersFirst = (from x in others where x.ConfigManagerErrorCode == 0 select x).ToList();
+            var ourWorking = (from x in ours where x.ConfigManagerErrorCode == 0 select x).ToList();
+            var othersWorking = (from x in others where x.ConfigManagerErrorCode == 0 select x).ToList();
 
             // Once any of our sticks is present, every other working adapter is disabled so only
             // ours is used.
-            if (scc.Count > 0 && othersFirst.Count > 0)
+            if (ours.Count > 0 && othersWorking.Count > 0)
             {
                 // disable all other BT dongle's if our BT dongle is connected
-                othersFirst.ForEach(d => SetDeviceEnabled(d.ClassGuid, d.DeviceID, false));
+                othersWorking.ForEach(d => SetDeviceEnabled(d.ClassGuid, d.DeviceID, false));
             }
-            if (scc.Count > 0 && ourFirst.Count == 0)
+            if (ours.Count > 0 && ourWorking.Count == 0)
             {
                 // enable the first of BT dongle found     
-                EnableDevice(scc.First(), "our");
+                EnableDevice(ours.First(), "our");
             }
             // Another adapter is enabled only when none of ours exist and none of the others are
             // working.
-            if (scc.Count == 0 && othersFirst.Count == 0 && others.Count > 0)
+            if (ours.Count == 0 && othersWorking.Count == 0 && others.Count > 0)
             {
                 // enable the first of BT dongle found     
                 EnableDevice(others.First(), "other");
